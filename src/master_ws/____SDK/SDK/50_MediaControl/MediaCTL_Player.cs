@@ -1059,6 +1059,11 @@ namespace BIMS_MediaControls
                     int iPCMLen = m_playerCore.ReadAudioFrameFromCache(m_buffOfPCM, frame_size);
                     if (iPCMLen == frame_size)
                     {
+                        // 静音：帧照常取出(保持音视频同步)，向设备输出静音数据
+                        if (m_bSilence)
+                        {
+                            Array.Clear(m_buffOfPCM, 0, frame_size);
+                        }
                         Marshal.Copy(m_buffOfPCM, 0, pcm_buff, frame_size);
                         m_iAudioMissCount = 0;
                     }
