@@ -73,3 +73,10 @@ int StopAudioPlayerII(AudioPlayer *player)
     pthread_join(player->thread, NULL);
     return 0;
 }
+
+int DestroyAudioPlayerII(AudioPlayer *player)
+{
+    StopAudioPlayerII(player);
+    free(player);
+    return 0;
+}

@@ -36,8 +36,6 @@ namespace BIMS_MediaControls.Tests
         {
             fx.Ui(() =>
             {
-                player.InitializePlayer();
-                player.SetPlayState(0);
                 fx.form.Controls.Remove(player);
                 player.Dispose();
                 return 0;
@@ -125,8 +123,26 @@ namespace BIMS_MediaControls.Tests
         }
 
         [Fact]
+        public void Dispose_StopsTheAudioDevice()
+        {
+            string path = fx.Clip("audio_dispose.pcm");
+            Environment.SetEnvironmentVariable("BIMS_AUDIO_OUT", path);
+            PlayLocal("testsrc.avi");
+            Assert.True(WaitFor(() => File.Exists(path) && new FileInfo(path).Length > 0));
+            Environment.SetEnvironmentVariable("BIMS_AUDIO_OUT", null);
+            fx.Ui(() => { player.Dispose(); return 0; });
+            long length = new FileInfo(path).Length;
+            Thread.Sleep(500);
+            Assert.Equal(length, new FileInfo(path).Length);
+        }
+
+        [Fact]
         public void Pause_HoldsTheFrame_AndSecondPauseResumes()
         {
+            // 停止时不能暂停，之后仍可设置资源、播放
+            Assert.Equal(0, Call(player.InitializePlayer));
+            Assert.Equal(-1, Call(() => player.SetPlayState(2)));
+            Assert.Equal("暂停播放失败：当前状态为0", player.RealtimeMsg);
             PlayLocal("testsrc.avi");
             Assert.True(WaitForFrames());
             Assert.Equal(0, Call(() => player.SetPlayState(2)));

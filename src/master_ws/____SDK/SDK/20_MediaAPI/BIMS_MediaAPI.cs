@@ -40,11 +40,11 @@ namespace BIMS_MediaAPI
         private const int AV_PIX_FMT_BGR24 = 3;
         private const int SWS_BILINEAR = 2;
 
-        [DllImport("swscale")]
+        [DllImport("swscale", CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr sws_getCachedContext(IntPtr context, int srcW, int srcH, int srcFormat,
             int dstW, int dstH, int dstFormat, int flags, IntPtr srcFilter, IntPtr dstFilter, IntPtr param);
 
-        [DllImport("swscale")]
+        [DllImport("swscale", CallingConvention = CallingConvention.Cdecl)]
         private static extern int sws_scale(IntPtr context, IntPtr[] srcSlice, int[] srcStride, int srcSliceY, int srcSliceH,
             IntPtr[] dst, int[] dstStride);
 
@@ -89,5 +89,8 @@ namespace BIMS_MediaAPI
 
         [DllImport("AudioPlayII", CallingConvention = CallingConvention.Cdecl)]
         public static extern int StopAudioPlayerII(IntPtr player);
+
+        [DllImport("AudioPlayII", CallingConvention = CallingConvention.Cdecl)]
+        public static extern int DestroyAudioPlayerII(IntPtr player);
     }
 }

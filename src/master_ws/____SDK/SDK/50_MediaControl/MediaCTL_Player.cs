@@ -603,9 +603,14 @@ namespace BIMS_MediaControls
                 {
                     this.m_iState = 1;
                 }
-                else
+                else if (1 == this.m_iState)
                 {
                     this.m_iState = 2;
+                }
+                else
+                {
+                    pushRealTimeMessage(string.Format("暂停播放失败：当前状态为{0}", m_iState));
+                    return -1;
                 }
 
                 return 0;
@@ -629,7 +634,7 @@ namespace BIMS_MediaControls
                 // 无效资源
                 case 0x10000001:
                     {
-                        m_iState = 0;
+                        SetPlayState(0);
                         pushRealTimeMessage("播放失败：无效资源");
                         break;
                     }
@@ -637,7 +642,7 @@ namespace BIMS_MediaControls
                 // 网络连接错误
                 case 0x10000010:
                     {
-                        m_iState = 0;
+                        SetPlayState(0);
                         pushRealTimeMessage("播放失败：网络连接错误");
                         break;
                     }
@@ -645,7 +650,7 @@ namespace BIMS_MediaControls
                 // 未识别的多媒体路径格式
                 case 0x10000020:
                     {
-                        m_iState = 0;
+                        SetPlayState(0);
                         pushRealTimeMessage("播放失败：未识别的多媒体路径格式");
                         break;
                     }
@@ -1392,6 +1397,13 @@ namespace BIMS_MediaControls
 
         protected override void Dispose(bool disposing)
         {
+            if (disposing && (m_playerCore != null))
+            {
+                // 停止播放(结束解码、停止音频设备、释放YUV帧缓冲)，释放音频播放器
+                SetPlayState(0);
+                MediaAPI_AudioPlayII.DestroyAudioPlayerII(this.m_ptrAudioPlayer);
+                this.m_ptrAudioPlayer = IntPtr.Zero;
+            }
             if (disposing && (components != null))
             {
                 components.Dispose();
