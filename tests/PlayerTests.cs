@@ -90,15 +90,22 @@ namespace BIMS_MediaControls.Tests
             Assert.True(WaitFor(() => !player.bIsPlaying));
         }
 
+        // 播放测试图案，声音设备替身把PCM写入文件，直到多于bytes字节
+        private string PlayAndRecord(string name, long bytes)
+        {
+            string path = fx.Clip(name);
+            Environment.SetEnvironmentVariable("BIMS_AUDIO_OUT", path);
+            PlayLocal("testsrc.avi");
+            Assert.True(WaitFor(() => File.Exists(path) && new FileInfo(path).Length > bytes));
+            Environment.SetEnvironmentVariable("BIMS_AUDIO_OUT", null);
+            return path;
+        }
+
         // 声音设备替身收到的PCM(16kHz单声道S16)
         private short[] RecordAudio(bool silence)
         {
-            string path = fx.Clip("audio_" + silence + ".pcm");
-            Environment.SetEnvironmentVariable("BIMS_AUDIO_OUT", path);
             fx.Ui(() => player.bSilence = silence);
-            PlayLocal("testsrc.avi");
-            Assert.True(WaitFor(() => File.Exists(path) && new FileInfo(path).Length > 16000 * 2));
-            Environment.SetEnvironmentVariable("BIMS_AUDIO_OUT", null);
+            string path = PlayAndRecord("audio_" + silence + ".pcm", 16000 * 2);
             Call(() => player.SetPlayState(0));
 
             byte[] data = File.ReadAllBytes(path);
@@ -125,11 +132,7 @@ namespace BIMS_MediaControls.Tests
         [Fact]
         public void Dispose_StopsTheAudioDevice()
         {
-            string path = fx.Clip("audio_dispose.pcm");
-            Environment.SetEnvironmentVariable("BIMS_AUDIO_OUT", path);
-            PlayLocal("testsrc.avi");
-            Assert.True(WaitFor(() => File.Exists(path) && new FileInfo(path).Length > 0));
-            Environment.SetEnvironmentVariable("BIMS_AUDIO_OUT", null);
+            string path = PlayAndRecord("audio_dispose.pcm", 0);
             fx.Ui(() => { player.Dispose(); return 0; });
             long length = new FileInfo(path).Length;
             Thread.Sleep(500);
