@@ -742,7 +742,7 @@ namespace BIMS_MediaControls
 
             this.m_starttimeOfVideoPlay = DateTime.MinValue;
 
-            aysncSetVideoDisplayState(1);
+            asyncSetVideoDisplayState(1);
         }
 
         private void on_videoDisplay_fini()
@@ -753,7 +753,7 @@ namespace BIMS_MediaControls
             }
 
             // 停止定时器
-            aysncSetVideoDisplayState(0);
+            asyncSetVideoDisplayState(0);
 
             this.m_bVideoDisplayInit = false;
 
@@ -779,15 +779,15 @@ namespace BIMS_MediaControls
             this.m_starttimeOfVideoPlay = DateTime.MinValue;
         }
 
-        private delegate void PrtFunc_UpdateView(Rectangle region);
+        private delegate void PtrFunc_UpdateView(Rectangle region);
 
-        private void aysncSetVideoDisplayState(int state)
+        private void asyncSetVideoDisplayState(int state)
         {
             if (this.InvokeRequired)
             {
                 PtrFunc_SetTimerState csFunc =
                     new PtrFunc_SetTimerState(
-                        this.aysncSetVideoDisplayState);
+                        this.asyncSetVideoDisplayState);
                 this.Invoke(csFunc, new object[] { state });
             }
             else
@@ -840,26 +840,26 @@ namespace BIMS_MediaControls
                 }
 
                 // 视频帧同步到音频
-                int iSys = 0;
+                int iSync = 0;
                 if (m_bAudioDisplayInit && m_bAudioCanPlay)
                 {
                     double secSync = (m_durtimeOfVideoPlay - m_durtimeOfAudioPlay).TotalMilliseconds;
                     if (secSync > m_durtimeOfPerAudio)
                     {
-                        iSys = -1;
+                        iSync = -1;
                     }
                     else if (secSync < -m_durtimeOfPerAudio)
                     {
-                        iSys = (int)(-secSync / m_durtimeOfPerVideo);
+                        iSync = (int)(-secSync / m_durtimeOfPerVideo);
                     }
                     else
                     {
-                        iSys = 0;
+                        iSync = 0;
                     }
                 }
 
                 bool bResult = false;
-                if (0 == iSys)
+                if (0 == iSync)
                 {
                     if (m_playerCore.ReadVideoFrameFromCache(m_buffOfYUV, m_buffsizeOfYUV) > 0)
                     {
@@ -873,14 +873,14 @@ namespace BIMS_MediaControls
 
                     m_durtimeOfVideoPlay += new TimeSpan((int)m_durtimeOfPerVideo * 10000L);
                 }
-                else if (iSys < 0)
+                else if (iSync < 0)
                 {// ”等待“音频追赶视频帧
                     bResult = false;
                 }
                 else
                 {
                     int temp = 1;
-                    for (int i = 0; i < iSys; i++)
+                    for (int i = 0; i < iSync; i++)
                     {
                         temp = m_playerCore.ReadVideoFrameFromCache(m_buffOfYUV, m_buffsizeOfYUV);
 
@@ -1033,33 +1033,33 @@ namespace BIMS_MediaControls
                     return;
                 }
 
-                int iSys = 0;
+                int iSync = 0;
                 if (m_bVideoDisplayInit)
                 {
                     if (m_starttimeOfVideoPlay == DateTime.MinValue)
                     {
                         m_starttimeOfVideoPlay = DateTime.Now;
-                        iSys = -1;
+                        iSync = -1;
                     }
                     else if (DateTime.Now.Subtract(m_starttimeOfVideoPlay).TotalSeconds < 1)
                     {
-                        iSys = -1;
+                        iSync = -1;
                     }
                     else
                     {
                         double secSync = (m_durtimeOfAudioPlay - m_durtimeOfVideoPlay).TotalMilliseconds;
                         if (secSync > m_durtimeOfPerVideo)
                         {
-                            iSys = -1;
+                            iSync = -1;
                         }
                         else
                         {
-                            iSys = 0;
+                            iSync = 0;
                         }
                     }
                 }
 
-                if (0 == iSys)
+                if (0 == iSync)
                 {
                     int iPCMLen = m_playerCore.ReadAudioFrameFromCache(m_buffOfPCM, frame_size);
                     if (iPCMLen == frame_size)
@@ -1157,8 +1157,8 @@ namespace BIMS_MediaControls
         {
             if (this.InvokeRequired)
             {
-                PrtFunc_UpdateView csUpFunc =
-                    new PrtFunc_UpdateView(this.update_view_async_enable);
+                PtrFunc_UpdateView csUpFunc =
+                    new PtrFunc_UpdateView(this.update_view_async_enable);
                 this.Invoke(csUpFunc, new object[] { region });
             }
             else
@@ -1295,9 +1295,9 @@ namespace BIMS_MediaControls
             // 3-媒体播放提示消息
             if (!string.IsNullOrEmpty(text))
             {
-                float _webRate = (this.Width * 1.0f) / 352;
-                float _hegRate = (this.Height * 1.0f) / 288;
-                float fRate = 0.67f * _webRate + 0.33f * _hegRate;
+                float _widthRate = (this.Width * 1.0f) / 352;
+                float _heightRate = (this.Height * 1.0f) / 288;
+                float fRate = 0.67f * _widthRate + 0.33f * _heightRate;
                 using (Font textFont = new Font("Courier New", 16 * fRate, FontStyle.Regular))
                 using (StringFormat format = new StringFormat())
                 {
