@@ -38,7 +38,7 @@ namespace BIMS_MediaControls
             this.BackColor = Color.Black;
             this.ForeColor = Color.White;
 
-            this.district_views();
+            this.divide_views();
 
             this.timer_videoDisplay.Interval = 40;
             this.timer_videoDisplay.Stop();
@@ -238,7 +238,7 @@ namespace BIMS_MediaControls
         private int m_iVideoMissCount = 0;
 
         // 是否正在显示数据缓冲提示
-        private bool m_notShowBufferText = false;
+        private bool m_bShowBufferText = false;
 
 
 
@@ -355,7 +355,7 @@ namespace BIMS_MediaControls
         /// <summary>
         /// 全屏副本
         /// </summary>
-        private ushort ViewScreen = 0;
+        private ushort fullScreen = 0;
 
         private DockStyle normDock;
         private Point normLocation;
@@ -373,7 +373,7 @@ namespace BIMS_MediaControls
         protected override void OnResize(EventArgs e)
         {
             base.OnResize(e);
-            this.district_views();
+            this.divide_views();
         }
 
         protected override void OnPaint(PaintEventArgs pe)
@@ -514,7 +514,7 @@ namespace BIMS_MediaControls
         /// <returns></returns>
         public int SetPlayState(int state)
         {
-            this.m_notShowBufferText = false;
+            this.m_bShowBufferText = false;
 
             // 停止
             if (0 == state)
@@ -835,7 +835,7 @@ namespace BIMS_MediaControls
                 if (Math.Abs(secs) < 2.0)
                 {
                     pushRealTimeMessage(string.Format("数据缓冲中,剩余{0:N2}秒...", (2.0 - Math.Abs(secs))));
-                    m_notShowBufferText = true;
+                    m_bShowBufferText = true;
                     return;
                 }
 
@@ -906,11 +906,11 @@ namespace BIMS_MediaControls
 
                 if (bResult)
                 {
-                    if (m_notShowBufferText)
+                    if (m_bShowBufferText)
                     {
                         pushRealTimeMessage(null);
                     }
-                    m_notShowBufferText = false;
+                    m_bShowBufferText = false;
                     // 刷新yuv显示区域
                     update_view_async_enable(this.m_rtDisplay);
                 }
@@ -1116,7 +1116,7 @@ namespace BIMS_MediaControls
         /// <summary>
         /// 划分显示区域
         /// </summary>
-        private void district_views()
+        private void divide_views()
         {
             // 确保播放区域至少大于区域总高度的1/6
             if (this.m_iDisplayPro < 2 * (this.m_iUpPro + this.m_iBottomPro))
@@ -1362,7 +1362,7 @@ namespace BIMS_MediaControls
             // 显示及焦点区域
             this.Focus();
 
-            if (ViewScreen == 0)
+            if (fullScreen == 0)
             {
                 normDock = this.Dock;
                 normLocation = this.Location;
@@ -1378,7 +1378,7 @@ namespace BIMS_MediaControls
                 this.Width = Screen.PrimaryScreen.Bounds.Width;
                 this.Height = Screen.PrimaryScreen.WorkingArea.Height;
                 WinBaseHelper.SetParent(this.Handle, IntPtr.Zero);
-                ViewScreen = 1;
+                fullScreen = 1;
             }
             else
             {
@@ -1390,7 +1390,7 @@ namespace BIMS_MediaControls
                 this.Top = normLocation.Y;
                 this.Width = normSize.Width;
                 this.Height = normSize.Height;
-                ViewScreen = 0;
+                fullScreen = 0;
             }
         }
         #endregion
