@@ -656,7 +656,7 @@ namespace BIMS_MediaControls
                     }
 
                 // 1-------EventType_MediaArgs
-                case (1):
+                case 1:
                     {
                         this.m_mediaArgs.CopyArgs((MediaArgs)data_param);
                         // （1）-------音频信息
@@ -672,7 +672,7 @@ namespace BIMS_MediaControls
                         {
                             VideoArgs pParam = this.m_mediaArgs.param_video;
                             // 媒体文件的时长
-                            this.m_duration = (int)Math.Round((double)(pParam.duration / 1000000.0), 0);
+                            this.m_duration = (int)Math.Round(pParam.duration / 1000000.0, 0);
                             // a-初始化视频显示
                             this.on_videoDisplay_init(pParam);
                         }
@@ -1080,7 +1080,7 @@ namespace BIMS_MediaControls
                         m_iAudioMissCount++;
                     }
 
-                    m_durtimeOfAudioPlay += new TimeSpan((int)(m_durtimeOfPerAudio) * 10000L);
+                    m_durtimeOfAudioPlay += new TimeSpan((int)m_durtimeOfPerAudio * 10000L);
                 }
                 else
                 {
