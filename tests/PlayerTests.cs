@@ -227,13 +227,13 @@ namespace BIMS_MediaControls.Tests
         public void DoubleClick_FillsTheScreen_AndSecondRestores()
         {
             Size size = player.Size;
+            // X窗口的尺寸变化异步回报，等待控件尺寸稳定
             fx.Ui(() => { player.SimulateDoubleClick(); return 0; });
-            Assert.Equal(Screen.PrimaryScreen.Bounds.Width, player.Width);
-            Assert.Equal(Screen.PrimaryScreen.WorkingArea.Height, player.Height);
+            Assert.True(WaitFor(() => new Size(Screen.PrimaryScreen.Bounds.Width, Screen.PrimaryScreen.WorkingArea.Height) == fx.Ui(() => player.Size)));
 
             fx.Ui(() => { player.SimulateDoubleClick(); return 0; });
             Assert.Equal(DockStyle.Fill, player.Dock);
-            Assert.Equal(size, player.Size);
+            Assert.True(WaitFor(() => size == fx.Ui(() => player.Size)));
         }
 
         [Fact]
